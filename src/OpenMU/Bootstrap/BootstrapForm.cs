@@ -59,7 +59,7 @@ internal sealed class BootstrapForm : Form
         _progress.Style = ProgressBarStyle.Continuous;
         // Percent is rounded and clamped, so 99.6 shows as 100 and values outside 0..100 cannot
         // throw.
-        _progress.Value = Math.Clamp((int)Math.Round(progress.Percent), 0, 100);
+        _progress.Value = Math.Max(0, Math.Min(100, (int)Math.Round(progress.Percent)));
     }
 
     /// <summary>

@@ -211,7 +211,7 @@ internal static class Program
 
     /// <summary>
     /// Returns true only if the launcher writes its health file before it exits and before the
-    /// timeout; on timeout the process tree is killed.
+    /// timeout; on timeout the process is killed.
     /// </summary>
     private static async Task<bool> LaunchAndWaitForHealthAsync(
         string appRoot,
@@ -275,7 +275,7 @@ internal static class Program
         {
             if (!process.HasExited)
             {
-                process.Kill(entireProcessTree: true);
+                process.Kill();
             }
         }
         catch
