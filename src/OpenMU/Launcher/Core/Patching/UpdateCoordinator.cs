@@ -7,9 +7,7 @@ using OpenMU.Launcher.Core.Serialization;
 namespace OpenMU.Launcher.Core.Patching;
 
 /// <summary>
-/// Reads the feed at &lt;channel&gt;/manifest.json, &lt;channel&gt;/manifest.sig and
-/// &lt;channel&gt;/files/&lt;path&gt; under its base URI, and keeps the installed manifest and the last
-/// transaction under the state folder.
+/// The feed holds &lt;channel&gt;/manifest.json, manifest.sig and files/ under its base URI.
 /// </summary>
 public sealed class UpdateCoordinator : IDisposable
 {
@@ -57,14 +55,12 @@ public sealed class UpdateCoordinator : IDisposable
         var manifest = Verify(manifestBytes, signatureBytes, channel);
         if (Version.Parse(manifest.ReleaseVersion) < _minimumReleaseVersion)
         {
-            throw new InvalidDataException(
-                $"Launcher release {manifest.ReleaseVersion} is older than the minimum {_minimumReleaseVersion}.");
+            throw new InvalidDataException($"Launcher release {manifest.ReleaseVersion} is below the minimum.");
         }
 
         if (bootstrapVersion < Version.Parse(manifest.MinimumBootstrapVersion))
         {
-            throw new InvalidDataException(
-                $"Launcher release {manifest.ReleaseVersion} needs bootstrap {manifest.MinimumBootstrapVersion}.");
+            throw new InvalidDataException($"Launcher release {manifest.ReleaseVersion} needs a newer bootstrap.");
         }
 
         var installed = await ReadInstalledManifestAsync(channel).ConfigureAwait(false);
@@ -80,8 +76,7 @@ public sealed class UpdateCoordinator : IDisposable
     }
 
     /// <summary>
-    /// Nothing in the app folder changes until every download has passed its size and SHA-256 check;
-    /// the backups and the record are on disk before the first file is replaced.
+    /// The app folder changes only after every download is verified and the transaction is recorded.
     /// </summary>
     public async Task ApplyAsync(UpdatePlan plan, UpdateTransactionKind kind, IProgress<PatchProgress>? progress = null)
     {
@@ -158,8 +153,7 @@ public sealed class UpdateCoordinator : IDisposable
     }
 
     /// <summary>
-    /// Restores the files and the installed manifest from before the last transaction; false when
-    /// none is recorded.
+    /// False when no transaction is recorded.
     /// </summary>
     public Task<bool> RollbackLastAsync(IProgress<PatchProgress>? progress = null)
     {
@@ -206,8 +200,7 @@ public sealed class UpdateCoordinator : IDisposable
         var manifest = ManifestSignature.Verify(manifestBytes, signatureBytes, _trustedKeys);
         if (manifest.ProductId != _productId || manifest.Channel != channel)
         {
-            throw new InvalidDataException(
-                $"The manifest is for {manifest.ProductId}/{manifest.Channel}, not {_productId}/{channel}.");
+            throw new InvalidDataException("The manifest is for another product or channel.");
         }
 
         foreach (var file in manifest.Files)
