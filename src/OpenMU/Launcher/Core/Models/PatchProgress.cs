@@ -9,7 +9,4 @@ public enum PatchStage
     RollingBack,
 }
 
-/// <summary>
-/// Percent runs from 0 to 100 over the whole stage.
-/// </summary>
 public sealed record PatchProgress(PatchStage Stage, string? CurrentFile, double Percent);

@@ -8,10 +8,6 @@ public enum UpdateTransactionKind
     Update,
 }
 
-/// <summary>
-/// Downloads are the manifest's files that are missing or differ in the app folder; ObsoleteFiles
-/// are the installed manifest's files that the new one drops.
-/// </summary>
 public sealed record UpdatePlan(
     ReleaseManifest Manifest,
     IReadOnlyList<ReleaseFile> Downloads,
@@ -22,7 +18,7 @@ public sealed record UpdatePlan(
 }
 
 /// <summary>
-/// Added files did not exist before; Replaced files, changed or removed, have a backup.
+/// Replaced files, changed or removed, have a backup; Added files did not exist before.
 /// </summary>
 internal sealed record UpdateTransaction(
     UpdateTransactionKind Kind,

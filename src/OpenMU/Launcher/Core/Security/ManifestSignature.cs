@@ -6,8 +6,7 @@ using OpenMU.Launcher.Core.Serialization;
 namespace OpenMU.Launcher.Core.Security;
 
 /// <summary>
-/// The content of manifest.sig: a Base64 RSA SHA-256 PKCS#1 v1.5 signature over the exact bytes of
-/// manifest.json, and the id of the key that made it.
+/// manifest.sig: RSA SHA-256 PKCS#1 v1.5 over the exact bytes of manifest.json, in Base64.
 /// </summary>
 public sealed record ManifestSignature(string KeyId, string Signature)
 {
