@@ -34,10 +34,12 @@ public sealed class BootstrapProgramTests : IDisposable
 
     public void Dispose() => Directory.Delete(_gameRoot, true);
 
-    [Fact]
-    public void SecondBootstrapOrRunningLauncherExitsAtOnce()
+    [Theory]
+    [InlineData(@"Local\OpenMU.Season6.Bootstrap")]
+    [InlineData(@"Local\OpenMU.Season6.Launcher")]
+    public void SecondBootstrapOrRunningLauncherExitsAtOnce(string heldMutex)
     {
-        using var launcher = new Mutex(true, @"Local\OpenMU.Season6.Launcher");
+        using var held = new Mutex(true, heldMutex);
         var thread = new Thread(() => typeof(BootstrapForm).Assembly.EntryPoint!.Invoke(null, null)) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
